@@ -10,7 +10,7 @@ abstract class BaseServer
 
     public void ServiceStart(int port)
     {
-        serverShell.Log("监听端口 {0}", 30201);
+        serverShell.Log("监听端口 {0}", port);
         IPAddress ip = IPAddress.Any;
         listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         listenSocket.Bind(new IPEndPoint(ip, port));
