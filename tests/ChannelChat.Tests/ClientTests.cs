@@ -74,12 +74,16 @@ public class ClientTests : IClassFixture<PhoneFixture>
 
     private WireClient Peer(int channelNumber) => WireClient.Join(phone.Server.Port, channelNumber);
 
-    /// <summary>Moves the app to a channel through ChannelPage; a peer there sees it arrive.</summary>
+    /// <summary>
+    /// Moves the app to a channel through ChannelPage and waits until it shows a peer's message
+    /// there, so that what the server sent before has reached the page too.
+    /// </summary>
     private WireClient MoveTo(int channelNumber)
     {
         var peer = Peer(channelNumber);
         Enter("频道", $"channelNumber={channelNumber:000000}");
-        peer.Receive<PAK_SC_CHANNEL_INFO>(AppSignal.SC_CHANNEL_INFO, i => i.ChaterCount == 2);
+        peer.Say($"in {channelNumber}");
+        WaitFor(() => Messages.Any(m => m.Message == $"in {channelNumber}"));
         return peer;
     }
 
@@ -113,7 +117,7 @@ public class ClientTests : IClassFixture<PhoneFixture>
     {
         using var peer = MoveTo(12);
         Enter("sendText=", "发送", "sendText=after", "发送");
-        Assert.Equal(1, Said(peer, "after").Number);
+        Assert.Equal(2, Said(peer, "after").Number);
     }
 
     [Fact]
@@ -131,8 +135,6 @@ public class ClientTests : IClassFixture<PhoneFixture>
     public void ChangingChannelClearsTheListAndLeavesTheOldChannel()
     {
         using var old = MoveTo(21);
-        old.Say("in 21");
-        WaitFor(() => Messages.Any(m => m.Message == "in 21"));
 
         Enter("频道", "channelNumber=000022");
         using var fresh = Peer(22);
@@ -168,7 +170,7 @@ public class ClientTests : IClassFixture<PhoneFixture>
         short before = peer.Receive<PAK_SC_CHANNEL_INFO>(AppSignal.SC_CHANNEL_INFO).ChaterCount;
         Enter("频道", "公共频道 000000");
         peer.Receive<PAK_SC_CHANNEL_INFO>(AppSignal.SC_CHANNEL_INFO, i => i.ChaterCount == before + 1);
-        Assert.Equal(0, Info.ChannelNumber);
+        WaitFor(() => Info.ChannelNumber == 0);
     }
 
     [Fact]

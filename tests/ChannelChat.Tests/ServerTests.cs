@@ -59,7 +59,7 @@ public class ServerTests : IDisposable
         second.Send(AppSignal.CS_JOIN_CHANNEL, new PAK_CS_JOIN_CHANNEL { ChannelNumber = 8, Nickname = "b" });
         joined = Info(second);
         Assert.Equal((8, 1), (joined.ChannelNumber, joined.ChaterCount));
-        Assert.Equal(1, first.Receive<PAK_SC_CHANNEL_INFO>(AppSignal.SC_CHANNEL_INFO, i => i.ChaterCount == 1).ChaterCount);
+        Assert.Equal(new[] { 1, 2, 1 }, new[] { Info(first), Info(first), Info(first) }.Select(i => (int)i.ChaterCount));
     }
 
     [Fact]
@@ -72,7 +72,8 @@ public class ServerTests : IDisposable
         var created = Info(creator);
         Assert.InRange(created.ChannelNumber, 100000, 999999);
         Assert.Equal(1, created.ChaterCount);
-        Assert.Equal(1, stayer.Receive<PAK_SC_CHANNEL_INFO>(AppSignal.SC_CHANNEL_INFO, i => i.ChaterCount == 1).ChaterCount);
+        stayer.Receive<PAK_SC_CHANNEL_INFO>(AppSignal.SC_CHANNEL_INFO, i => i.ChaterCount == 2);
+        Assert.Equal(1, Info(stayer).ChaterCount);
     }
 
     [Fact]
