@@ -29,6 +29,7 @@ abstract class BaseServer
                 s.connection.Close();
             }
         }
+        listenSocket.Close();
     }
 
     /// <summary>
@@ -57,6 +58,10 @@ abstract class BaseServer
                     sessionArray[i] = newSes;
                     break;
                 }
+            }
+            if (newSes == null)
+            {
+                newLink.Close();
             }
         }
         foreach (var ses in sessionArray)

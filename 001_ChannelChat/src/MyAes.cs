@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -22,13 +23,14 @@ public class MyAes
             BlockSize = 128
         };
         byte[] bytes = Encoding.UTF8.GetBytes(password);
+        Array.Resize(ref bytes, 16);
         rijndaelManaged.Key = bytes;
-        byte[] bytes2 = Encoding.UTF8.GetBytes(iv);
-        rijndaelManaged.IV = bytes2;
+        rijndaelManaged.GenerateIV();
+        byte[] bytes2 = rijndaelManaged.IV;
         ICryptoTransform cryptoTransform = rijndaelManaged.CreateEncryptor();
         byte[] bytes3 = Encoding.UTF8.GetBytes(text);
         byte[] inArray = cryptoTransform.TransformFinalBlock(bytes3, 0, bytes3.Length);
-        return Convert.ToBase64String(inArray);
+        return Convert.ToBase64String(bytes2.Concat(inArray).ToArray());
     }
 
     public static string AESDecrypt(string text, string password, string iv)
@@ -50,10 +52,11 @@ public class MyAes
             }
             Array.Copy(bytes, array2, num);
             rijndaelManaged.Key = array2;
-            byte[] bytes2 = Encoding.UTF8.GetBytes(iv);
+            byte[] bytes2 = new byte[16];
+            Array.Copy(array, bytes2, bytes2.Length);
             rijndaelManaged.IV = bytes2;
             ICryptoTransform cryptoTransform = rijndaelManaged.CreateDecryptor();
-            byte[] bytes3 = cryptoTransform.TransformFinalBlock(array, 0, array.Length);
+            byte[] bytes3 = cryptoTransform.TransformFinalBlock(array, bytes2.Length, array.Length - bytes2.Length);
             return Encoding.UTF8.GetString(bytes3);
         }
         catch (Exception)

@@ -56,6 +56,10 @@ static class PacketCoder
                 fieldBuffer = BitConverter.GetBytes(((DateTime)value).Ticks);
             }
 
+            if (headPoint + fieldBuffer.Length > pakCode.Length)
+            {
+                Array.Resize(ref pakCode, headPoint + fieldBuffer.Length);
+            }
             Array.Copy(fieldBuffer, 0, pakCode, headPoint, fieldBuffer.Length);
             headPoint += fieldBuffer.Length;
         }

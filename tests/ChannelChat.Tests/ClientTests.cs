@@ -110,6 +110,10 @@ public class ClientTests : IClassFixture<PhoneFixture>
         Assert.NotEqual("你好 world", wire.Message);
         WaitFor(() => Messages.Any(m => m.Message == "你好 world" && m.Nickname == Info.Nickname && m.Number == wire.Number));
         Assert.Contains("sendText=  [发送]", Shown);
+
+        string longText = new string('长', 1000);
+        Enter("sendText=" + longText, "发送");
+        Said(peer, longText);
     }
 
     [Fact]
@@ -141,6 +145,8 @@ public class ClientTests : IClassFixture<PhoneFixture>
         fresh.Receive<PAK_SC_CHANNEL_INFO>(AppSignal.SC_CHANNEL_INFO, i => i.ChaterCount == 2);
         old.Receive<PAK_SC_CHANNEL_INFO>(AppSignal.SC_CHANNEL_INFO, i => i.ChaterCount == 1);
         Assert.Contains("000022", Shown);
+        Enter("频道", "channelNumber=-");
+        Assert.Equal(22, Info.ChannelNumber);
 
         old.Say("late in 21");
         Said(old, "late in 21");
@@ -242,6 +248,7 @@ public class ClientTests : IClassFixture<PhoneFixture>
     {
         string secret = MyAes.AESEncrypt("频道聊天 chat", MyAes.password, MyAes.iv);
         Assert.NotEqual("频道聊天 chat", secret);
+        Assert.NotEqual(secret, MyAes.AESEncrypt("频道聊天 chat", MyAes.password, MyAes.iv));
         Assert.Equal("频道聊天 chat", MyAes.AESDecrypt(secret, MyAes.password, MyAes.iv));
         Assert.Equal("[无法解密的正文]", MyAes.AESDecrypt("not base64!", MyAes.password, MyAes.iv));
         Assert.Equal("[无法解密的正文]", MyAes.AESDecrypt(secret, "another 16 bytes", MyAes.iv));

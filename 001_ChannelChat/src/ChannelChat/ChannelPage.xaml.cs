@@ -33,9 +33,12 @@ namespace ChannelChat
                 channelNum = 0;
             }else
             {
-                // Numeric keyboard and a six-character limit keep this within int range, but
-                // non-digit text would throw here.
-                channelNum = Convert.ToInt32(channelNumber.Text);
+                // Numeric keyboard and a six-character limit keep this within int range; text that
+                // is no whole number, such as a lone minus sign, keeps the current channel.
+                if (!int.TryParse(channelNumber.Text, out channelNum))
+                {
+                    channelNum = MainCtrl.mainData.ChannelInfo.ChannelNumber;
+                }
             }
             // Rejoining happens only on a real change, so leaving with the same number keeps the
             // current channel's messages.
