@@ -22,15 +22,15 @@ public class MyAes
             KeySize = 128,
             BlockSize = 128
         };
-        byte[] bytes = Encoding.UTF8.GetBytes(password);
-        Array.Resize(ref bytes, 16);
-        rijndaelManaged.Key = bytes;
+        byte[] key = Encoding.UTF8.GetBytes(password);
+        Array.Resize(ref key, 16);
+        rijndaelManaged.Key = key;
         rijndaelManaged.GenerateIV();
-        byte[] bytes2 = rijndaelManaged.IV;
+        byte[] ivBytes = rijndaelManaged.IV;
         ICryptoTransform cryptoTransform = rijndaelManaged.CreateEncryptor();
-        byte[] bytes3 = Encoding.UTF8.GetBytes(text);
-        byte[] inArray = cryptoTransform.TransformFinalBlock(bytes3, 0, bytes3.Length);
-        return Convert.ToBase64String(bytes2.Concat(inArray).ToArray());
+        byte[] textBytes = Encoding.UTF8.GetBytes(text);
+        byte[] cipherBytes = cryptoTransform.TransformFinalBlock(textBytes, 0, textBytes.Length);
+        return Convert.ToBase64String(ivBytes.Concat(cipherBytes).ToArray());
     }
 
     public static string AESDecrypt(string text, string password, string iv)
@@ -42,22 +42,22 @@ public class MyAes
         rijndaelManaged.BlockSize = 128;
         try
         {
-            byte[] array = Convert.FromBase64String(text);
-            byte[] bytes = Encoding.UTF8.GetBytes(password);
-            byte[] array2 = new byte[16];
-            int num = bytes.Length;
-            if (num > array2.Length)
+            byte[] ivAndCipherBytes = Convert.FromBase64String(text);
+            byte[] passwordBytes = Encoding.UTF8.GetBytes(password);
+            byte[] key = new byte[16];
+            int keyLength = passwordBytes.Length;
+            if (keyLength > key.Length)
             {
-                num = array2.Length;
+                keyLength = key.Length;
             }
-            Array.Copy(bytes, array2, num);
-            rijndaelManaged.Key = array2;
-            byte[] bytes2 = new byte[16];
-            Array.Copy(array, bytes2, bytes2.Length);
-            rijndaelManaged.IV = bytes2;
+            Array.Copy(passwordBytes, key, keyLength);
+            rijndaelManaged.Key = key;
+            byte[] ivBytes = new byte[16];
+            Array.Copy(ivAndCipherBytes, ivBytes, ivBytes.Length);
+            rijndaelManaged.IV = ivBytes;
             ICryptoTransform cryptoTransform = rijndaelManaged.CreateDecryptor();
-            byte[] bytes3 = cryptoTransform.TransformFinalBlock(array, bytes2.Length, array.Length - bytes2.Length);
-            return Encoding.UTF8.GetString(bytes3);
+            byte[] textBytes = cryptoTransform.TransformFinalBlock(ivAndCipherBytes, ivBytes.Length, ivAndCipherBytes.Length - ivBytes.Length);
+            return Encoding.UTF8.GetString(textBytes);
         }
         catch (Exception)
         {
