@@ -21,7 +21,6 @@ static class PacketCoder
         System.Reflection.PropertyInfo[] ps = packet.GetType().GetProperties();
         foreach (var p in ps)
         {
-            String name = p.Name;
             object value = p.GetValue(packet);
 
             if (value.GetType() == typeof(Boolean))
@@ -46,9 +45,9 @@ static class PacketCoder
 
             else if (value.GetType() == typeof(String))
             {
-                var strP = Encoding.UTF8.GetBytes((String)value);
-                fieldBuffer = new byte[strP.Length + 1];
-                Array.Copy(strP, fieldBuffer, strP.Length);
+                var stringBytes = Encoding.UTF8.GetBytes((String)value);
+                fieldBuffer = new byte[stringBytes.Length + 1];
+                Array.Copy(stringBytes, fieldBuffer, stringBytes.Length);
             }
 
             else if (value.GetType() == typeof(DateTime))
@@ -90,7 +89,6 @@ static class PacketCoder
         System.Reflection.PropertyInfo[] ps = packet.GetType().GetProperties();
         foreach (var p in ps)
         {
-            String name = p.Name;
             Object value = p.GetValue(packet);
 
             if (value == null)
@@ -106,35 +104,34 @@ static class PacketCoder
             }
             else if (value.GetType() == typeof(Boolean))
             {
-                Boolean value2 = BitConverter.ToBoolean(data, headPoint);
+                Boolean fieldValue = BitConverter.ToBoolean(data, headPoint);
                 headPoint += 1;
-                p.SetValue(packet, value2);
+                p.SetValue(packet, fieldValue);
             }
             else if (value.GetType() == typeof(Int16))
             {
-                Int16 value2 = BitConverter.ToInt16(data, headPoint);
+                Int16 fieldValue = BitConverter.ToInt16(data, headPoint);
                 headPoint += 2;
-                p.SetValue(packet, value2);
+                p.SetValue(packet, fieldValue);
             }
             else if (value.GetType() == typeof(Int32))
             {
-                Int32 value2 = BitConverter.ToInt32(data, headPoint);
+                Int32 fieldValue = BitConverter.ToInt32(data, headPoint);
                 headPoint += 4;
-                p.SetValue(packet, value2);
+                p.SetValue(packet, fieldValue);
             }
             else if (value.GetType() == typeof(Int64))
             {
-                Int64 value2 = BitConverter.ToInt64(data, headPoint);
+                Int64 fieldValue = BitConverter.ToInt64(data, headPoint);
                 headPoint += 8;
-                p.SetValue(packet, value2);
+                p.SetValue(packet, fieldValue);
             }
             else if (value.GetType() == typeof(DateTime))
             {
-                Int64 value2 = BitConverter.ToInt64(data, headPoint);
-                var value3 = new DateTime(value2);
+                Int64 ticks = BitConverter.ToInt64(data, headPoint);
                 headPoint += 8;
 
-                p.SetValue(packet, value3);
+                p.SetValue(packet, new DateTime(ticks));
             }
         }
     }
