@@ -6,7 +6,7 @@ namespace ChannelChat
     {
         public static double Clamp(this double self, double min, double max)
         {
-            // Gives min when min exceeds max, since Max is applied first.
+            // Gives max when min exceeds max, since Min is applied last.
             return Math.Min(max, Math.Max(self, min));
         }
     }
