@@ -11,9 +11,8 @@ abstract class BaseServer
     public void ServiceStart(int port)
     {
         serverShell.Log("监听端口 {0}", port);
-        IPAddress ip = IPAddress.Any;
         listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        listenSocket.Bind(new IPEndPoint(ip, port));
+        listenSocket.Bind(new IPEndPoint(IPAddress.Any, port));
         listenSocket.Listen(10);
 
         sessionArray = new BaseSession[1000];

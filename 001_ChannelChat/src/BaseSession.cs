@@ -31,7 +31,7 @@ abstract class BaseSession
         }
 
         byte[] sendBuffer = new byte[data.Length + 4];
-        byte[] lengthBuffer = BitConverter.GetBytes((Int32)(data.Length));
+        byte[] lengthBuffer = BitConverter.GetBytes(data.Length);
 
         //先把长度那4个字节抄上
         Array.Copy(lengthBuffer, sendBuffer, lengthBuffer.Length);

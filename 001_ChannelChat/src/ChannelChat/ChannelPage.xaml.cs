@@ -17,9 +17,7 @@ namespace ChannelChat
 			InitializeComponent ();
             this.BindingContext = MainCtrl.mainData.ChannelInfo;
 
-            string appVerString = MainCtrl.appVersionString;
-            String s = string.Format("频道聊天 版本 {0}", appVerString);
-            versionString.Text = s;
+            versionString.Text = string.Format("频道聊天 版本 {0}", MainCtrl.appVersionString);
         }
         private void ContentPage_Appearing(object sender, EventArgs e)
         {
